@@ -1062,7 +1062,7 @@ namespace AlgoDrarivelDs2xxx
             NumUserPages = 0;
             DutId = 0;
             Cnt = 0;
-            JobProcess = JobProcess.SCRIPT_SEND;
+            JobProcess = AlgoDrarivelDs2xxx.JobProcess.SCRIPT_SEND;
             DataObjectCount = 0;
             CertificateSize = 1024;
 

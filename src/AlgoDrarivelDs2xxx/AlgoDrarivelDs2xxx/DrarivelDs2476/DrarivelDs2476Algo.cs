@@ -1,7 +1,7 @@
 using AlgoFoundation;
 using AlgoI2C;
 using AlgoI2CPhy;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using System.Collections.Generic;
 using System;
 using System.Collections.ObjectModel;
