@@ -165,6 +165,29 @@ namespace DataIO.Viper.DriverInterface.Driver
     }
 
     /// <summary>
+    /// One region's data as the host hands it to an operation.
+    /// </summary>
+    public class MultiSlice : IMultiSlice
+    {
+        public MultiSlice(byte[] data)
+        {
+            Data = data;
+        }
+
+        public long NumberOfSlices
+        {
+            get { return 1; }
+        }
+
+        public long SliceOffset
+        {
+            get { return 0; }
+        }
+
+        public byte[] Data { get; }
+    }
+
+    /// <summary>
     /// An operation that takes a region's data (program, verify).
     /// </summary>
     public interface IConsumeDataV3 : IOperation

@@ -79,7 +79,7 @@ namespace AlgoDrarivelDs2xxx
                         _i2CDs2Data.WriteData(_i2CDs2Data.SecretB, 26, _parms.DelaytWm);
                         _i2CDs2Data.WriteBuffer(_i2CDs2Data.SecretPartialB);
 
-                        status = _i2CDs2Data.GenerateSecret(out tempBuffer, 0, _i2CDs2Data.SecretMemoryPageB,
+                        status = _i2CDs2Data.GenerateSecret(out tempBuffer, 1, _i2CDs2Data.SecretMemoryPageB,
                             (2*_parms.DelaytWm + _parms.DelaytCmp));
                         Logger.Info(" Dut {0}: HMAC B - Generate - Status: 0x{1:X2}", _parms.DutId, status);
                         break;
