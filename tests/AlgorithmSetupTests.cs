@@ -65,7 +65,7 @@ namespace AlgoDrarivelDs2xxx.Tests
         {
             DrarivelDs2Algo algo = CreateInitialized("DS2");
 
-            Assert.Equal(new[] { "DrarivelDs2CollectDeviceInfo", "DrarivelDs2GenKeyGetSig" }, TypeNames(algo.PreRegionOperations));
+            Assert.Equal(new[] { "DrarivelDs28C36GetParameterFromSecureAppliance", "DrarivelDs2CollectDeviceInfo", "DrarivelDs2GenKeyGetSig" }, TypeNames(algo.PreRegionOperations));
             Assert.Empty(algo.MemoryRegions);
             Assert.NotNull(algo.PowerUp);
             Assert.NotNull(algo.PowerDown);

@@ -57,6 +57,21 @@ namespace AlgoDrarivelDs2xxx.Tests
         }
 
         [Fact]
+        public void Ds2AlgorithmWritesAndVerifiesTheCertificateAndReportsIt()
+        {
+            Host host = Host("ds2.json");
+
+            Assert.True(host.Run("program"), _output.ToString());
+
+            SimulatedDs2Chip chip = host.Port.Chip;
+            JObject info = DeviceInfo();
+            Assert.Equal(Spaced(chip.Pages[28].Skip(24).ToArray()), (string)info["kwargs"]["MemoryMapCustomer"]);
+            Assert.Equal(Spaced(chip.Pages[0], chip.Pages[1]), (string)info["debug"]["OemCert"]);
+            Assert.NotEqual(chip.Pages[0], chip.Pages[1]);
+            Assert.Equal((0x02, 0x02), (chip.Protection[0], chip.Protection[1]));
+        }
+
+        [Fact]
         public void Ds2476PagesAreProgrammedThenRead()
         {
             Host host = Host("ds2476.json");

@@ -287,6 +287,7 @@ namespace AlgoDrarivelDs2xxx
             
 			PowerUp = new DrarivelDs2PowerUpOperation(I2CApi, Ds2Para);
 
+			PreRegionOperations.Add(new DrarivelDs28C36GetParameterFromSecureAppliance(I2CApi, Ds2Para, DrarivelDs2Data));
 			//Function to collect DS2476 parameters
 			PreRegionOperations.Add(new DrarivelDs2CollectDeviceInfo(I2CApi, Ds2Para,DrarivelDs2Data));
 
@@ -358,9 +359,9 @@ namespace AlgoDrarivelDs2xxx
 
 			//  Get Data from Ds2476
 			byte[] responseVCData = DrarivelDs2Data.VendorCertData ?? new byte[1];
-			byte[] responseOEMCData = DrarivelDs2Data.FinalOemCertData  ?? new byte[1];
+			byte[] responseOEMCData = DrarivelDs2Data.CertificateA  ?? new byte[1];
 
-			var kwardsCustomer = new DSCollectionCustomerFormat<string> (DrarivelDs2Data.ConvertByteToString(DrarivelDs2Data.UidData));
+			var kwardsCustomer = new DSCollectionCustomerFormat<string> (DrarivelDs2Data.ConvertByteToString(DrarivelDs2Data.RomId));
 			var kwardsDebug    = new DSCollectionDebugFormat<string,string>(DrarivelDs2Data.ConvertByteToString(responseVCData), DrarivelDs2Data.ConvertByteToString(responseOEMCData));
 
 			const int err_no = 2;
