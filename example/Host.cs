@@ -142,15 +142,13 @@ namespace AlgoDrarivelDs2xxx.Example
         /// </summary>
         private void ApplySettings(DrarivelDs2Algo algo)
         {
-            Dictionary<string, object[]> targets = algo.MemoryRegions.Select(region => (region.Name, (object)region))
-                .Concat(algo.MemoryRegions.SelectMany(region => region.Operations).Concat(algo.PreRegionOperations).Concat(algo.PreRegionOperationsSet2)
-                    .Concat(algo.PostRegionOperations).Concat(algo.PostRegionOperationsSet2).Select(operation => (operation.Name, (object)operation)))
-                .GroupBy(target => target.Name).ToDictionary(group => group.Key, group => group.Select(target => target.Item2).ToArray());
+            List<object> targets = algo.MemoryRegions.Concat<object>(algo.MemoryRegions.SelectMany(region => region.Operations))
+                .Concat(algo.PreRegionOperations).Concat(algo.PreRegionOperationsSet2).Concat(algo.PostRegionOperations).Concat(algo.PostRegionOperationsSet2).ToList();
             foreach (JProperty target in ((JObject)_job["Settings"] ?? new JObject()).Properties())
             {
-                foreach (JProperty setting in ((JObject)target.Value).Properties())
+                foreach (object item in targets.Where(item => ((item as IMemoryRegion)?.Name ?? ((IOperation)item).Name) == target.Name))
                 {
-                    foreach (object item in targets[target.Name])
+                    foreach (JProperty setting in ((JObject)target.Value).Properties())
                     {
                         var property = item.GetType().GetProperty(setting.Name);
                         property.SetValue(item, setting.Value.ToObject(property.PropertyType));

@@ -84,6 +84,8 @@ namespace AlgoDrarivelDs2xxx.Tests
             Assert.All(pages.Properties(), page => Assert.Contains(page.Name + ": " + page.Value, lines));
             Assert.Contains("Page 2: " + new string('F', 64), lines);
             Assert.Equal(0x06, host.Port.Chip.Protection[5]);
+            Assert.Equal(Spaced(host.Port.Chip.Pages[28].Skip(24).ToArray()), (string)DeviceInfo()["Param"]["Rn"]);
+            Assert.Equal(Spaced(host.Port.Chip.Protection), (string)DeviceInfo()["Cert"]["ProtectionData"]);
         }
 
         [Fact]
