@@ -314,7 +314,7 @@ namespace AlgoDrarivelDs2xxx
                 }
             }
 
-            return Certificate;
+            return Certificate ?? throw new ViperException(ErrorCodes.AlarmOccurred, "  Signature from SA does not exist! ");
         }
 
 

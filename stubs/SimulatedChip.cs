@@ -45,7 +45,7 @@ namespace DataIO.Viper.DriverInterface.Device
         /// <summary>
         /// Runs one command (command byte, length byte, parameters) and gives its response [length, result, data...].
         /// </summary>
-        public byte[] Execute(byte[] command)
+        public virtual byte[] Execute(byte[] command)
         {
             byte parameter = command.Length > 2 ? command[2] : (byte)0;
             switch (command[0])

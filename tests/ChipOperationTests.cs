@@ -201,6 +201,34 @@ namespace AlgoDrarivelDs2xxx.Tests
             Assert.Equal(0x02, chip.Protection[secretPage]);
         }
 
+        private class ChipRefusingComputeSecret : SimulatedDs2Chip
+        {
+            public ChipRefusingComputeSecret() : base(0x36, new byte[8], ManufacturerId)
+            {
+            }
+
+            public override byte[] Execute(byte[] command)
+            {
+                return command[0] == 0x3C ? new byte[] { 1, 0x55 } : base.Execute(command);
+            }
+        }
+
+        [Theory]
+        [InlineData(1, 25)]
+        [InlineData(2, 26)]
+        public void RefusedSecretGenerationThrowsAndLeavesThePageUnprotected(int operation, int secretPage)
+        {
+            SimulatedDs2Chip chip = new ChipRefusingComputeSecret();
+            DrarivelDs2Algo algo = Connect("DS28C36", 2, chip);
+            algo.DrarivelDs2Data.HmacUsageA = algo.DrarivelDs2Data.HmacUsageB = 1;
+
+            var error = Assert.Throws<ViperException>(() => algo.PostRegionOperationsSet2[operation].Run());
+
+            Assert.Equal(ErrorCodes.HardwareError, error.ErrorCode);
+            Assert.Contains("Status:0x55", error.Message);
+            Assert.Equal(0, chip.Protection[secretPage]);
+        }
+
         [Theory]
         [InlineData(4, 18, 0x01)]
         [InlineData(4, 18, 0x00)]

@@ -70,10 +70,18 @@ namespace AlgoDrarivelDs2xxx.Tests
         [Theory]
         [InlineData("KeyC", 32, "C Key & Usage unexpected Size - Expected 64 Bytes - Length = 32")]
         [InlineData("SecretA", 31, "Secret A: Unexpected Size - Expected 32 Bytes - Length = 31")]
-        public void ProductValueOfTheWrongSizeIsRefused(string property, int size, string message)
+        [InlineData("SecretBMemoryPage", -1, "Secret B Memory Page does not exist!")]
+        public void ProductValueMissingOrOfTheWrongSizeIsRefused(string property, int size, string message)
         {
             JObject product = (JObject)Product.DeepClone();
-            product[property] = new string('A', 2 * size);
+            if (size < 0)
+            {
+                product.Remove(property);
+            }
+            else
+            {
+                product[property] = new string('A', 2 * size);
+            }
             DrarivelDs2Algo algo = Connect(2, ChipOperationTests.Chip(0x36, 0x4C), Appliance(product));
 
             var error = Assert.Throws<ViperException>(() => algo.PreRegionOperations[0].Run());

@@ -93,13 +93,15 @@ namespace AlgoDrarivelDs2xxx
                     object kwargs = null;
 
                     if (!json.TryGetValue("kwargs", out kwargs))
-                        Console.WriteLine(" kwargs does not exist. Error! ");
+                        throw new ViperException(ErrorCodes.I2CBusTimeout, " kwargs does not exist. Error! ");
                     else
                         Console.WriteLine(" kwargs exist. ");
 
                     var dict = (System.Collections.Generic.Dictionary<string, Object>)kwargs;
 
-                    foreach (string keyStr in dict.Keys)
+                    foreach (string keyStr in new[] { "Signing", "Signature1stPage", "Signature2ndPage", "KeyBUsage", "KeyCUsage", "KeyC",
+                        "SecretAUsage", "SecretA", "SecretAPartial", "SecretAMemoryPage", "SecretBUsage", "SecretB", "SecretBPartial",
+                        "SecretBMemoryPage", "DecrementOnlyCounter" })
                     {
                         object val;
                         switch (keyStr)

@@ -158,6 +158,10 @@ namespace AlgoDrarivelDs2xxx
 
             // read the data back from the slave device
             res = _api.ReadFifoData(0, 2);
+            if (res.Fail || res.ResponseData.Length != 2)
+            {
+                throw new ViperException(ErrorCodes.InvalidScript, $"Write Data Error - Read Fifo Failed {pageNumber}: {res.ResponseData} - {res.ResponseString}");
+            }
 
             if (!(res.ResponseData[1] == 0xAA) & failDevice)
             {
@@ -174,7 +178,10 @@ namespace AlgoDrarivelDs2xxx
             Array.Copy(data, 0, request, 2, data.Length);
 
             // Write the data to the device
-            _api.WriteFifoData(0, request, (uint)request.Length, 0, 0); //Write command length must match length in array
+            if (_api.WriteFifoData(0, request, (uint)request.Length, 0, 0).Fail) //Write command length must match length in array
+            {
+                throw new ViperException(ErrorCodes.InvalidScript, "Write Buffer Error - the device did not take the buffer");
+            }
 
             return 0;
         }
@@ -225,6 +232,10 @@ namespace AlgoDrarivelDs2xxx
 
             // now read the data back from the slave device
             I2CApiResponseFifo res = _api.ReadFifoData(0, length + 1);
+            if (res.Fail)
+            {
+                throw new ViperException(ErrorCodes.InvalidScript, $"Read Buffer Error - Read Fifo Failed: {res.ResponseData} - {res.ResponseString}");
+            }
             data = res.ResponseData;
 
             return 0;
@@ -301,7 +312,7 @@ namespace AlgoDrarivelDs2xxx
 
             // now read the response from the slave device
             res = _api.ReadFifoData(0, 2, 0, delay); // maybe we should not need the delay here
-            if (res.Fail && res.ResponseData.Length !=2)
+            if (res.Fail || res.ResponseData.Length !=2)
             {
                 throw new ViperException(ErrorCodes.KeyGenerationFailure, $" Unable to get status after creating Key Pair Parameter{keyParameter}: Return.Length:{res.ResponseData.Length} - {res.ResponseString}"  );
             }

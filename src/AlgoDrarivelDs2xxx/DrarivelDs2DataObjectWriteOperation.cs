@@ -49,7 +49,7 @@ namespace AlgoDrarivelDs2xxx
                 throw new ViperException(ErrorCodes.KeyGenerationFailure, $" Failed to Write EEPROM page {pageNumber} - Status: {retValue:X2} " );
             }
             if (_parms.IsDebug)
-                Console.WriteLine(@"   DUT{0} - WriteOperation at Obj {0} done - Result = 0x{1:X2}", pageNumber, retValue );
+                Console.WriteLine(@"   DUT{0} - WriteOperation at Obj {1} done - Result = 0x{2:X2}", _parms.DutId, pageNumber, retValue );
         }
 
         public void EndWrite(IMultiSlice slice)

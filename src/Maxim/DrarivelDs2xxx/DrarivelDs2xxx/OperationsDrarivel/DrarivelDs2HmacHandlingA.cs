@@ -83,6 +83,11 @@ namespace AlgoDrarivelDs2xxx
                         status = _i2CDs2Data.GenerateSecret(out tempBuffer, 0, _i2CDs2Data.SecretMemoryPageA,
                             (2*_parms.DelaytWm + _parms.DelaytCmp));
                         Logger.Info(" Dut {0}: HMAC A - Generate - Status: 0x{1:X2}", _parms.DutId, status);
+                        if (status != 0xAA)
+                        {
+                            throw new ViperException(ErrorCodes.HardwareError,
+                                string.Format("Failed to generate HMAC A - Status:0x{0:X2} ", status));
+                        }
                         break;
                     case 0x02: // Inject
                         Logger.Info(" Dut {0}: HMAC A selection: Inject ", _parms.DutId);

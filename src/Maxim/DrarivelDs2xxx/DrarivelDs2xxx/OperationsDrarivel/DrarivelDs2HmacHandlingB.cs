@@ -82,6 +82,11 @@ namespace AlgoDrarivelDs2xxx
                         status = _i2CDs2Data.GenerateSecret(out tempBuffer, 1, _i2CDs2Data.SecretMemoryPageB,
                             (2*_parms.DelaytWm + _parms.DelaytCmp));
                         Logger.Info(" Dut {0}: HMAC B - Generate - Status: 0x{1:X2}", _parms.DutId, status);
+                        if (status != 0xAA)
+                        {
+                            throw new ViperException(ErrorCodes.HardwareError,
+                                string.Format("Failed to generate HMAC B - Status:0x{0:X2} ", status));
+                        }
                         break;
                     case 0x02: // Inject
                         Logger.Info(" Dut {0}: HMAC B selection: Inject ", _parms.DutId);
