@@ -143,19 +143,19 @@ namespace AlgoDrarivelDs2xxx
                 Array.Copy(ReadData, 0, _i2CDs2Data.PublicKeyA, 32, 32); // save PublicKeyA - 64 Bytes in PublicKeyA array
                 // Public key A of 64 bytes ready in _i2CDs2Data.PublicKeyA
 
-                byte[] certficate = GetSignatureFromSecureAppliance(_i2CDs2Data.RomId, _i2CDs2Data.ManufacturerId, _i2CDs2Data.PublicKeyA);
-                if (certficate.Length != 64)
+                byte[] certificate = GetSignatureFromSecureAppliance(_i2CDs2Data.RomId, _i2CDs2Data.ManufacturerId, _i2CDs2Data.PublicKeyA);
+                if (certificate.Length != 64)
                 {
-                    throw new ViperException(ErrorCodes.CommentWriterFailure, String.Format("Return buffer from SA has an unexpected length - Expected:170, from SA{0} ", certficate.Length));
+                    throw new ViperException(ErrorCodes.CommentWriterFailure, String.Format("Return buffer from SA has an unexpected length - Expected:170, from SA{0} ", certificate.Length));
                 }
-                if (_parms.IsDebug) _i2CDs2Data.WriteBufferToLogFile(String.Format(" **** Dut {0}: Certificate from SA:  ", _parms.DutId), certficate);
-                Array.Copy(certficate, 0, _i2CDs2Data.CertificateA, 0, 64); // Save certificate to Certificate A
+                if (_parms.IsDebug) _i2CDs2Data.WriteBufferToLogFile(String.Format(" **** Dut {0}: Certificate from SA:  ", _parms.DutId), certificate);
+                Array.Copy(certificate, 0, _i2CDs2Data.CertificateA, 0, 64); // Save certificate to Certificate A
 
-                // Order of cetificate in device: Page 0 - certficate[31:0] ...... Page 1 certificate[63:32]                
-                Array.Copy(certficate, 0, _i2CDs2Data.TempBuffer32Bytes, 0, 32);
+                // Order of cetificate in device: Page 0 - certificate[31:0] ...... Page 1 certificate[63:32]                
+                Array.Copy(certificate, 0, _i2CDs2Data.TempBuffer32Bytes, 0, 32);
                 _i2CDs2Data.WriteData(_i2CDs2Data.TempBuffer32Bytes, _i2CDs2Data.SigPage1st, _parms.DelaytWm, true);
 
-                Array.Copy(certficate, 32, _i2CDs2Data.TempBuffer32Bytes, 0, 32);
+                Array.Copy(certificate, 32, _i2CDs2Data.TempBuffer32Bytes, 0, 32);
                 _i2CDs2Data.WriteData(_i2CDs2Data.TempBuffer32Bytes, _i2CDs2Data.SigPage2nd, _parms.DelaytWm, true);
 
                 // write protect Page 0 & 1
@@ -176,7 +176,7 @@ namespace AlgoDrarivelDs2xxx
                 }
             }
 
-           if (_parms.JobProcess == JobProcess.KEYPAIR_GEN_SIGNATURE || _parms.JobProcess == JobProcess.GENERATE_SIGNATURE)
+           if (_parms.JobProcess == JobProcess.KEYPAIR_GEN_SIGNATURE || _parms.JobProcess == JobProcess.VERIFY_SIGNATURE)
             {
                 byte[] ReadData;
 

@@ -361,11 +361,11 @@ namespace AlgoDrarivelDs2xxx
 			byte[] responseVCData = DrarivelDs2Data.VendorCertData ?? new byte[1];
 			byte[] responseOEMCData = DrarivelDs2Data.CertificateA  ?? new byte[1];
 
-			var kwardsCustomer = new DSCollectionCustomerFormat<string> (DrarivelDs2Data.ConvertByteToString(DrarivelDs2Data.RomId));
-			var kwardsDebug    = new DSCollectionDebugFormat<string,string>(DrarivelDs2Data.ConvertByteToString(responseVCData), DrarivelDs2Data.ConvertByteToString(responseOEMCData));
+			var kwargsCustomer = new DSCollectionCustomerFormat<string> (DrarivelDs2Data.ConvertByteToString(DrarivelDs2Data.RomId));
+			var kwargsDebug    = new DSCollectionDebugFormat<string,string>(DrarivelDs2Data.ConvertByteToString(responseVCData), DrarivelDs2Data.ConvertByteToString(responseOEMCData));
 
 			const int err_no = 2;
-            var data = new DebugJsonDoc<int, DSCollectionCustomerFormat<string>, DSCollectionDebugFormat<string, string>>(err_no, kwardsCustomer,kwardsDebug );
+            var data = new DebugJsonDoc<int, DSCollectionCustomerFormat<string>, DSCollectionDebugFormat<string, string>>(err_no, kwargsCustomer,kwargsDebug );
             //  kwargs approach  
 			var jsonFormattedFuseData = JsonConvert.SerializeObject(data);
 

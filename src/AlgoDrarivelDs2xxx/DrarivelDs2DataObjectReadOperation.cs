@@ -13,7 +13,7 @@ namespace AlgoDrarivelDs2xxx
     {
         private Ds2000Parameters _parms;
         private IAlgoI2CApi _api;
-        private DrarivelDs2DataObjectOperation _dataObjNumber;
+        private DrarivelDs2DataObjectOperation _dataObj;
         private DrarivelDs2Data _i2CDrarivelDs2Data; // this is the class that has the generated keys
 
         public void EndRange()
@@ -24,12 +24,12 @@ namespace AlgoDrarivelDs2xxx
         public long SliceSize => _parms.PageSize;
 
 
-        public DrarivelDs2DataObjectReadOperation(IAlgoI2CApi api, Ds2000Parameters parameters, DrarivelDs2Data i2CDrarivelDs2Data, DrarivelDs2DataObjectOperation dataObjNumber)
+        public DrarivelDs2DataObjectReadOperation(IAlgoI2CApi api, Ds2000Parameters parameters, DrarivelDs2Data i2CDrarivelDs2Data, DrarivelDs2DataObjectOperation dataObj)
         {
             _api = api;
             _parms = parameters;
             _i2CDrarivelDs2Data = i2CDrarivelDs2Data;
-            _dataObjNumber = dataObjNumber;
+            _dataObj = dataObj;
         }
 
 
@@ -39,7 +39,7 @@ namespace AlgoDrarivelDs2xxx
 
 
             // We will now process the Read per memory page - to call a read at larger blocks as the MEM Map is currently not supported by the firmware - we will only read pages
-            byte result = _i2CDrarivelDs2Data.ReadData(out var data, _dataObjNumber.PageNumber, _parms.DelaytRm);
+            byte result = _i2CDrarivelDs2Data.ReadData(out var data, _dataObj.PageNumber, _parms.DelaytRm);
             if( result != 0xAA )
             {
                 throw new ViperException(ErrorCodes.InvalidState, " Device did not return a pass. Result from device = " + $"0x{result:X2} "  );

@@ -14,7 +14,7 @@ namespace AlgoDrarivelDs2xxx
     {
         private Ds2000Parameters _parms;
         private IAlgoI2CApi _api;
-        private DrarivelDs2DataObjectOperation _dataObjNumber;
+        private DrarivelDs2DataObjectOperation _dataObj;
         private DrarivelDs2Data _i2CDrarivelDs2Data; // this is the class that has the generated keys
 
         /// <summary>
@@ -23,12 +23,12 @@ namespace AlgoDrarivelDs2xxx
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 
-        public DrarivelDs2DataObjectVerifyOperation(IAlgoI2CApi api, Ds2000Parameters parameters, DrarivelDs2Data i2CDrarivelDs2Data, DrarivelDs2DataObjectOperation dataObjNumber)
+        public DrarivelDs2DataObjectVerifyOperation(IAlgoI2CApi api, Ds2000Parameters parameters, DrarivelDs2Data i2CDrarivelDs2Data, DrarivelDs2DataObjectOperation dataObj)
         {
             _parms = parameters;
             _api = api;
             _i2CDrarivelDs2Data = i2CDrarivelDs2Data;
-            _dataObjNumber = dataObjNumber;
+            _dataObj = dataObj;
         }
 
         public long SliceSize => _parms.PageSize;
@@ -37,7 +37,7 @@ namespace AlgoDrarivelDs2xxx
         public void BeginWrite(IMultiSlice slice)
         {
             if (_parms.IsDebug)
-                Console.WriteLine(@"   DUT{0} - Verify Operation at Obj {4} - BeginWrite: Pages of data:{1}, Offset:0x{2:X} - BufferSize:0x{3:X} ", _parms.DutId, slice.NumberOfSlices, slice.SliceOffset, slice.Data.Length, _dataObjNumber.PageNumber );
+                Console.WriteLine(@"   DUT{0} - Verify Operation at Obj {4} - BeginWrite: Pages of data:{1}, Offset:0x{2:X} - BufferSize:0x{3:X} ", _parms.DutId, slice.NumberOfSlices, slice.SliceOffset, slice.Data.Length, _dataObj.PageNumber );
 
 
             // Check for some minimum length
@@ -48,7 +48,7 @@ namespace AlgoDrarivelDs2xxx
 
 
 
-            byte pageNumber = _dataObjNumber.PageNumber;
+            byte pageNumber = _dataObj.PageNumber;
 
             // This is the private data object part 
             byte result = _i2CDrarivelDs2Data.ReadData(out var buffer, pageNumber, _parms.DelaytRm);

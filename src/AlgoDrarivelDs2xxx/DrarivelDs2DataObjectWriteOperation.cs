@@ -22,14 +22,14 @@ namespace AlgoDrarivelDs2xxx
         /// Logger object for this class
         /// </summary>
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
-        private readonly DrarivelDs2DataObjectOperation _dataObjNumber;
+        private readonly DrarivelDs2DataObjectOperation _dataObj;
 
-        public DrarivelDs2DataObjectWriteOperation(IAlgoI2CApi api, Ds2000Parameters parameters, DrarivelDs2Data i2CDrarivelDs2Data, DrarivelDs2DataObjectOperation dataObjNumber)
+        public DrarivelDs2DataObjectWriteOperation(IAlgoI2CApi api, Ds2000Parameters parameters, DrarivelDs2Data i2CDrarivelDs2Data, DrarivelDs2DataObjectOperation dataObj)
         {
             _parms = parameters;
             _api = api;
             _i2CDrarivelDs2Data = i2CDrarivelDs2Data;
-            _dataObjNumber = dataObjNumber;
+            _dataObj = dataObj;
         }
 
         public long SliceSize => _parms.PageSize;
@@ -38,9 +38,9 @@ namespace AlgoDrarivelDs2xxx
         public void BeginWrite(IMultiSlice slice)
         {
             if (_parms.IsDebug)
-                Console.WriteLine(@"   DUT{0} - WriteOperation at Obj {4} - BeginWrite: Pages of Data:{1}, Offset:0x{2:X} - BufferSize:0x{3:X} ", _parms.DutId, slice.NumberOfSlices, slice.SliceOffset, slice.Data.Length , _dataObjNumber.PageNumber);
+                Console.WriteLine(@"   DUT{0} - WriteOperation at Obj {4} - BeginWrite: Pages of Data:{1}, Offset:0x{2:X} - BufferSize:0x{3:X} ", _parms.DutId, slice.NumberOfSlices, slice.SliceOffset, slice.Data.Length , _dataObj.PageNumber);
 
-            byte pageNumber = _dataObjNumber.PageNumber;
+            byte pageNumber = _dataObj.PageNumber;
 
 
             byte retValue = _i2CDrarivelDs2Data.WriteData(slice.Data, pageNumber, _parms.DelaytWm);

@@ -18,6 +18,6 @@ namespace AlgoDrarivelDs2xxx
         /// <summary>
         /// Verify the certificate only (Security Verification only).
         /// </summary>
-        public const int GENERATE_SIGNATURE = (int)DrarivelDs2Algo.JobProgVerifyProcessDs2.SecureVerifyOnly;
+        public const int VERIFY_SIGNATURE = (int)DrarivelDs2Algo.JobProgVerifyProcessDs2.SecureVerifyOnly;
     }
 }

@@ -46,12 +46,12 @@ namespace AlgoDrarivelDs2xxx
 		/// </summary>
 		/// <param name="api">I2C API</param>
 		/// <param name="parameters">Device Parameters</param>
-		/// <param name="i2Ca7Data">Device Data</param>
-		public DrarivelDs28C36GetParameterFromSecureAppliance(IAlgoI2CApi api, Ds2000Parameters parameters, DrarivelDs2Data i2Ca7Data)
+		/// <param name="i2CDs2Data">Device Data</param>
+		public DrarivelDs28C36GetParameterFromSecureAppliance(IAlgoI2CApi api, Ds2000Parameters parameters, DrarivelDs2Data i2CDs2Data)
         {
             _api   = api;
             _parms = parameters;
-            _i2CDs2Data = i2Ca7Data;
+            _i2CDs2Data = i2CDs2Data;
             Enabled = true;
         }
 
@@ -320,11 +320,11 @@ namespace AlgoDrarivelDs2xxx
 							case "DecrementOnlyCounter":
 								if (dict.TryGetValue(keyStr, out val))
 								{
-									int tmpUint32 = Convert.ToInt32(val);
-									_i2CDs2Data.DecrementCounter[0] = _i2CDs2Data.GetByte(tmpUint32, sizeof(byte) * 0);
-									_i2CDs2Data.DecrementCounter[1] = _i2CDs2Data.GetByte(tmpUint32, sizeof(byte) * 1);
-									_i2CDs2Data.DecrementCounter[2] = _i2CDs2Data.GetByte(tmpUint32, sizeof(byte) * 2);
-									_i2CDs2Data.DecrementCounter[3] = _i2CDs2Data.GetByte(tmpUint32, sizeof(byte) * 3);
+									int counterValue = Convert.ToInt32(val);
+									_i2CDs2Data.DecrementCounter[0] = _i2CDs2Data.GetByte(counterValue, sizeof(byte) * 0);
+									_i2CDs2Data.DecrementCounter[1] = _i2CDs2Data.GetByte(counterValue, sizeof(byte) * 1);
+									_i2CDs2Data.DecrementCounter[2] = _i2CDs2Data.GetByte(counterValue, sizeof(byte) * 2);
+									_i2CDs2Data.DecrementCounter[3] = _i2CDs2Data.GetByte(counterValue, sizeof(byte) * 3);
 								}
 								else
 								{
