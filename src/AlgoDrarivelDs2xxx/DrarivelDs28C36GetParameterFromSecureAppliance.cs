@@ -89,7 +89,7 @@ namespace AlgoDrarivelDs2xxx
                             );
                     }
 
-                    var json = (System.Collections.Generic.Dictionary<string, Object>)scForm.FormatScriptResponse(_i2CDs2Data.ScriptProductProperties);
+                    var json = scForm.FormatScriptResponse(_i2CDs2Data.ScriptProductProperties);
                     object kwargs = null;
 
                     if (!json.TryGetValue("kwargs", out kwargs))

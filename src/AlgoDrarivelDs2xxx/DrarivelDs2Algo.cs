@@ -122,9 +122,9 @@ namespace AlgoDrarivelDs2xxx
 			FamilyFlag = DriverFamilyFlag.AnalogSecElements;
 			ReleaseStatus = DriverReleaseStatus.Alpha;
 			Name = "Maxim Secure Element";   // Name of the Algorithm  / Should match to the driver name in the Keywords
-			AlgoTypeVersion = (uint)(0);           // Algo Type version i.e. Algo file format
+			AlgoTypeVersion = 0;           // Algo Type version i.e. Algo file format
 			Version = 1;
-			AlgoFlavor = (uint)(0);                // this vairables are combined for the driver id
+			AlgoFlavor = 0;                // this vairables are combined for the driver id
 			DeviceId = 0x6281;                         // this vairables are combined for the driver id
 			//  Memory Size description are here 
 			MemorySize = "idnk kbit !!!";         // Size of the device - not currently used by Viper 
@@ -279,10 +279,10 @@ namespace AlgoDrarivelDs2xxx
                 //  This is from Algo
                 DataObjectCount = DataObjectCount,
                 CertificateSize = CertificateSize,
-				DelaytRm = (uint)DelaytRm,
-				DelaytWm = (uint)DelaytWm,
-				DelaytGkp = (uint)DelaytGkp,
-				DelaytCmp = (uint)DelaytCmp,
+				DelaytRm = DelaytRm,
+				DelaytWm = DelaytWm,
+				DelaytGkp = DelaytGkp,
+				DelaytCmp = DelaytCmp,
 			};
             
 			PowerUp = new DrarivelDs2PowerUpOperation(I2CApi, Ds2Para);
@@ -293,10 +293,6 @@ namespace AlgoDrarivelDs2xxx
 
             PreRegionOperations.Add(new DrarivelDs2GenKeyGetSig(I2CApi, Ds2Para, DrarivelDs2Data));
             
-			var parameters = new Dictionary<string, string>();
-			parameters.Add("IsDataAlgoBound", "true");
-			parameters.Add("RunConsumeOperationSerial", "true");
-
 			// Power down after the secure programming completed
 
 			PowerDown = new DrarivelDs2PowerDownOperation(I2CApi, Ds2Para);

@@ -190,7 +190,6 @@ namespace AlgoDrarivelDs2xxx
         {
             data = null;
             // start with command to begin read
-            int length = 3;
             byte[] request = { 0x69, 0x01, pageNumber };
             // Write the data to the device
 
@@ -244,7 +243,6 @@ namespace AlgoDrarivelDs2xxx
         public byte ReadPageProtection(byte pageNumber, uint delay)
         {
             // start with command to begin read
-            int length = 3;
             byte[] request = { 0xAA, 0x01, pageNumber };
             // Write the data to the device
 
@@ -272,7 +270,6 @@ namespace AlgoDrarivelDs2xxx
         public byte SetPageProtection(byte pageNumber, byte parameter, uint delay)
         {
             // start with command to begin read
-            int length = 4;
             byte[] request = { 0xC3, 0x02, pageNumber, parameter };
             // Write the data to the device
 

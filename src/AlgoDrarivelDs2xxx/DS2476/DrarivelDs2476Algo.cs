@@ -13,12 +13,10 @@ namespace AlgoDrarivelDs2xxx.DS2476
     {
         public OptionDescriptionAttribute(string description)
         {
-            ;
         }
 
         public OptionDescriptionAttribute(string name, string description) : this(description)
         {
-            ;
         }
     }
 
@@ -152,7 +150,7 @@ namespace AlgoDrarivelDs2xxx.DS2476
                               PageSize = this.PageSize,
                               ClockSpeed = this.ClockSpeed,
                               InitTimeoutMs = this.InitTimeoutMs,
-                              BusyTimeoutMs = (long)this.BusyTimeoutMs,
+                              BusyTimeoutMs = this.BusyTimeoutMs,
                               IoVoltage = this.IoVoltage,
                               ChipId = this.ChipId,
                               NumUserPages = this.NumUserPages,

@@ -103,7 +103,7 @@ namespace AlgoDrarivelDs2xxx.DS28C36
                               PageSize = this.PageSize,
                               ClockSpeed = this.ClockSpeed,
                               InitTimeoutMs = this.InitTimeoutMs,
-                              BusyTimeoutMs = (long)this.BusyTimeoutMs,
+                              BusyTimeoutMs = this.BusyTimeoutMs,
                               IoVoltage = this.IoVoltage,
                               ChipId = this.ChipId,
                               NumUserPages = this.NumUserPages,
