@@ -63,7 +63,7 @@ namespace AlgoDrarivelDs2xxx
             _i2CDs2Data.Reset();
 
             // GUARDIAN  Script call to get the Data from the security application
-            if ((_parms.JobProcess == 2) || (_parms.JobProcess == 3))
+            if ((_parms.JobProcess == JobProcess.KEYPAIR_GEN_SIGNATURE) || (_parms.JobProcess == JobProcess.VERIFY_SIGNATURE))
             {
 
                 if (!_i2CDs2Data.Script9Initialized)

@@ -50,7 +50,7 @@ namespace AlgoDrarivelDs2xxx
             Array.Clear(_i2CDs2Data.TempBuffer32Bytes,0,32);
             Array.Copy(_i2CDs2Data.DecrementCounter, 0, _i2CDs2Data.TempBuffer32Bytes, 0, 4);
 
-            if (_parms.JobProcess == 2)
+            if (_parms.JobProcess == JobProcess.KEYPAIR_GEN_SIGNATURE)
             {
                 _i2CDs2Data.WriteBufferToLogFile(
                     string.Format(" **** Dut {0}: Set Decrement Counter to new value ", _parms.DutId),
@@ -66,7 +66,7 @@ namespace AlgoDrarivelDs2xxx
                 }
             }
 
-            if (_parms.JobProcess == 2 || _parms.JobProcess == 3)
+            if (_parms.JobProcess == JobProcess.KEYPAIR_GEN_SIGNATURE || _parms.JobProcess == JobProcess.VERIFY_SIGNATURE)
             {
                 byte[] deviceDecrementBuffer;
                 _i2CDs2Data.ReadData(out deviceDecrementBuffer, 27, _parms.DelaytRm);

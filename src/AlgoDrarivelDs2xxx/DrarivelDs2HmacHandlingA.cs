@@ -50,7 +50,7 @@ namespace AlgoDrarivelDs2xxx
 
         public void Run()
         {
-            if (_parms.JobProcess == 0x2)
+            if (_parms.JobProcess == JobProcess.KEYPAIR_GEN_SIGNATURE)
             {
                 var tempBuffer = new byte[32];
 

@@ -49,7 +49,7 @@ namespace AlgoDrarivelDs2xxx
 		public bool SetProtection { get; set; }
         public void Run()
         {
-            if (_parms.JobProcess == 0x2)
+            if (_parms.JobProcess == JobProcess.KEYPAIR_GEN_SIGNATURE)
             {
                 var tempBuffer = new byte[32];
 

@@ -53,7 +53,7 @@ namespace AlgoDrarivelDs2xxx
         {
             Logger.Info(" **** Dut {0}: Key B handling - job type: {1}", _parms.DutId, _parms.JobProcess);
 
-            if (_parms.JobProcess == 0x2)
+            if (_parms.JobProcess == JobProcess.KEYPAIR_GEN_SIGNATURE)
             {
                 Logger.Info(" Dut {0}: Setting up Key B ", _parms.DutId);
 
